@@ -43,11 +43,11 @@ internal sealed class RalratecProxy
     /// <summary>How one relayed route is forwarded to Ralratec.</summary>
     internal sealed class Route
     {
-        public Route(string method, Func<HttpContext, string> upstreamPath, bool authoring)
+        public Route(string method, Func<HttpContext, string> upstreamPath, bool forward)
         {
             Method = method;
             UpstreamPath = upstreamPath;
-            Authoring = authoring;
+            Authoring = forward;
         }
 
         public string Method { get; }
