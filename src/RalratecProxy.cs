@@ -172,13 +172,14 @@ internal sealed class RalratecProxy
     private void Report(HttpContext ctx, Route route, IRalratecClient client, string? subOrgId, string kind, string message, JsonObject data)
     {
         if (!_options.ReportFailuresToRalratec) return;
-        // A slot is claimed only after the opt-out check, so a disabled reporter never consumes
-        // the budget.
-        if (!ReportBudget.TryTake()) return;
 
         var path = route.UpstreamPath(ctx);
         // Never reported for the events route itself: its own failure would report itself.
         if (path.EndsWith("/events", StringComparison.Ordinal) || path == "events") return;
+
+        // A slot is claimed only after the opt-out and events checks, so a disabled reporter and
+        // an events route never consume the budget.
+        if (!ReportBudget.TryTake()) return;
 
         var sessionId = route.SessionScoped ? ctx.Request.RouteValues["id"]?.ToString() : null;
         // The session id is replaced by a placeholder. For example, "sessions/3f2a.../messages" is
