@@ -69,6 +69,9 @@ internal sealed class RalratecHost : IAsyncDisposable
         return Client.SendAsync(request);
     }
 
+    public static string? Header(HttpRequestMessage request, string name) =>
+        request.Headers.TryGetValues(name, out var values) ? string.Join(",", values) : null;
+
     public static StringContent JsonBody(string json) => new(json, Encoding.UTF8, "application/json");
 
     public static HttpResponseMessage Json(HttpStatusCode status, string json) =>
@@ -81,7 +84,8 @@ internal sealed class RalratecHost : IAsyncDisposable
         {
             lock (Sent)
             {
-                var report = Sent.FirstOrDefault(s => s.Request.RequestUri!.AbsolutePath == "/v1/events");
+                var report = Sent.FirstOrDefault(s => s.Request.RequestUri!.AbsolutePath == "/v1/events" &&
+                                                      Encoding.UTF8.GetString(s.Body).Contains("\"source\":\"customer_backend\""));
                 if (report.Request is not null) return report;
             }
 
