@@ -62,10 +62,12 @@ internal sealed class RalratecHost : IAsyncDisposable
         return this;
     }
 
-    public Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content = null, bool csrf = true)
+    public Task<HttpResponseMessage> SendAsync(
+        HttpMethod method, string path, HttpContent? content = null, bool csrf = true, string? idempotencyKey = null)
     {
         var request = new HttpRequestMessage(method, path) { Content = content };
         if (csrf) request.Headers.Add(Csrf, "1");
+        if (idempotencyKey is not null) request.Headers.Add("Idempotency-Key", idempotencyKey);
         return Client.SendAsync(request);
     }
 

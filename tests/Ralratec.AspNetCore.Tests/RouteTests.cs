@@ -42,10 +42,7 @@ public class RouteTests
         foreach (var user in new[] { "u1", "u2" })
         {
             host.SignIn(user);
-            var request = new HttpRequestMessage(HttpMethod.Post, "/ralratec/sessions") { Content = JsonBody("{}") };
-            request.Headers.Add(Csrf, "1");
-            request.Headers.Add("Idempotency-Key", "same");
-            await host.Client.SendAsync(request);
+            await host.SendAsync(HttpMethod.Post, "/ralratec/sessions", JsonBody("{}"), idempotencyKey: "same");
         }
 
         var keys = host.Sent.Select(s => Header(s.Request, "Idempotency-Key")!).ToList();
@@ -112,10 +109,7 @@ public class RouteTests
         await using (var host = await StartAsync())
         {
             host.SignIn("u1");
-            var start = new HttpRequestMessage(HttpMethod.Post, "/ralratec/sessions/s1/recordings") { Content = JsonBody("{}") };
-            start.Headers.Add(Csrf, "1");
-            start.Headers.Add("Idempotency-Key", "k1");
-            await host.Client.SendAsync(start);
+            await host.SendAsync(HttpMethod.Post, "/ralratec/sessions/s1/recordings", JsonBody("{}"), idempotencyKey: "k1");
             await AssertErrorAsync(await host.Client.GetAsync("/ralratec/sessions/s1/recordings/r1/playback"),
                 HttpStatusCode.Forbidden, "RECORDING_PLAYBACK_FORBIDDEN");
 
