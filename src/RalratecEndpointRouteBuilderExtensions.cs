@@ -108,14 +108,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "me",
             proxy.HandleMeAsync);
 
-        // Every runtime route passes forward: false and every authoring route forward: true; keep
+        // Every runtime route passes authoring: false and every authoring route authoring: true; keep
         // that split when adding routes. Session start is the only route marked IsSessionStart.
         Route(
             runtime,
             "POST",
             "sessions",
             "start session",
-            new RalratecProxy.Route("POST", _ => "sessions", forward: false)
+            new RalratecProxy.Route("POST", _ => "sessions", authoring: false)
             {
                 Body = json,
                 InjectEndUser = true,
@@ -129,14 +129,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}",
             "get session",
-            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c), forward: false) { SessionScoped = true });
+            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c), authoring: false) { SessionScoped = true });
 
         Route(
             runtime,
             "POST",
             "sessions/{id}/end",
             "end session",
-            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/end", forward: false)
+            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/end", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -147,7 +147,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "sessions/{id}/messages",
             "send message",
-            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/messages", forward: false)
+            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/messages", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -159,7 +159,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "sessions/{id}/messages/stream",
             "stream message",
-            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/messages/stream", forward: false)
+            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/messages/stream", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -171,7 +171,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "sessions/{id}/events",
             "session events",
-            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/events", forward: false)
+            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/events", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -183,7 +183,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "events",
             "events",
-            new RalratecProxy.Route("POST", _ => "events", forward: false) { Body = json });
+            new RalratecProxy.Route("POST", _ => "events", authoring: false) { Body = json });
 
         // Query forwarding is opt-in per route; routes without ForwardQuery drop the caller's
         // query string.
@@ -192,7 +192,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}/report",
             "session report",
-            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/report", forward: false)
+            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/report", authoring: false)
             {
                 SessionScoped = true,
                 ForwardQuery = true,
@@ -203,7 +203,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}/scorecard",
             "get scorecard",
-            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/scorecard", forward: false)
+            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/scorecard", authoring: false)
             {
                 SessionScoped = true,
             });
@@ -214,7 +214,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "sessions/{id}/recordings",
             "start recording",
-            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/recordings", forward: false)
+            new RalratecProxy.Route("POST", c => "sessions/" + Escape(c) + "/recordings", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -226,7 +226,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}/recordings",
             "list recordings",
-            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/recordings", forward: false)
+            new RalratecProxy.Route("GET", c => "sessions/" + Escape(c) + "/recordings", authoring: false)
             {
                 SessionScoped = true,
             });
@@ -238,14 +238,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}/recordings/{rid}",
             "get recording",
-            new RalratecProxy.Route("GET", c => RecordingPath(c), forward: false) { SessionScoped = true });
+            new RalratecProxy.Route("GET", c => RecordingPath(c), authoring: false) { SessionScoped = true });
 
         Route(
             runtime,
             "POST",
             "sessions/{id}/recordings/{rid}/parts",
             "sign recording parts",
-            new RalratecProxy.Route("POST", c => RecordingPath(c) + "/parts", forward: false)
+            new RalratecProxy.Route("POST", c => RecordingPath(c) + "/parts", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -256,7 +256,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "sessions/{id}/recordings/{rid}/complete",
             "complete recording",
-            new RalratecProxy.Route("POST", c => RecordingPath(c) + "/complete", forward: false)
+            new RalratecProxy.Route("POST", c => RecordingPath(c) + "/complete", authoring: false)
             {
                 SessionScoped = true,
                 Body = json,
@@ -267,7 +267,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "DELETE",
             "sessions/{id}/recordings/{rid}",
             "delete recording",
-            new RalratecProxy.Route("DELETE", c => RecordingPath(c), forward: false) { SessionScoped = true });
+            new RalratecProxy.Route("DELETE", c => RecordingPath(c), authoring: false) { SessionScoped = true });
 
         // Learner playback depends on AllowLearnerRecordingPlayback; the DisabledCode and
         // DisabledMessage set here go with that check. Admins use the separate reports playback
@@ -277,7 +277,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "sessions/{id}/recordings/{rid}/playback",
             "recording playback",
-            new RalratecProxy.Route("GET", c => RecordingPath(c) + "/playback", forward: false)
+            new RalratecProxy.Route("GET", c => RecordingPath(c) + "/playback", authoring: false)
             {
                 SessionScoped = true,
                 Enabled = o => o.AllowLearnerRecordingPlayback,
@@ -291,21 +291,21 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "placements/{id}",
             "get placement",
-            new RalratecProxy.Route("GET", c => "placements/" + Escape(c), forward: false));
+            new RalratecProxy.Route("GET", c => "placements/" + Escape(c), authoring: false));
 
         Route(
             runtime,
             "GET",
             "avatars",
             "list avatars",
-            new RalratecProxy.Route("GET", _ => "avatars", forward: false) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "avatars", authoring: false) { ForwardQuery = true });
 
         Route(
             runtime,
             "GET",
             "avatars/{id}",
             "get avatar",
-            new RalratecProxy.Route("GET", c => "avatars/" + Escape(c), forward: false));
+            new RalratecProxy.Route("GET", c => "avatars/" + Escape(c), authoring: false));
 
         // ---- Authoring channel -----------------------------------------------------------
         Route(
@@ -313,28 +313,28 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "reports/sessions",
             "report sessions",
-            new RalratecProxy.Route("GET", _ => "reports/sessions", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "reports/sessions", authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "GET",
             "reports/sessions/{id}",
             "report session",
-            new RalratecProxy.Route("GET", c => "reports/sessions/" + Escape(c), forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", c => "reports/sessions/" + Escape(c), authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "GET",
             "reports/learners",
             "report learners",
-            new RalratecProxy.Route("GET", _ => "reports/learners", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "reports/learners", authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "GET",
             "reports/learners/{id}",
             "learner report",
-            new RalratecProxy.Route("GET", c => "reports/learners/" + Escape(c), forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", c => "reports/learners/" + Escape(c), authoring: true) { ForwardQuery = true });
 
         // Authoring report routes put recordings under "reports/sessions" and do not use
         // RecordingPath, which builds the learner path.
@@ -343,7 +343,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "GET",
             "reports/sessions/{id}/recordings",
             "report session recordings",
-            new RalratecProxy.Route("GET", c => "reports/sessions/" + Escape(c) + "/recordings", forward: true));
+            new RalratecProxy.Route("GET", c => "reports/sessions/" + Escape(c) + "/recordings", authoring: true));
 
         // RId encodes {rid} the same way Escape encodes {id}.
         Route(
@@ -354,7 +354,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             new RalratecProxy.Route(
                 "GET",
                 c => "reports/sessions/" + Escape(c) + "/recordings/" + RId(c) + "/playback",
-                forward: true));
+                authoring: true));
 
         // Erase all recordings for an end user identity.
         Route(
@@ -365,56 +365,56 @@ public static class RalratecEndpointRouteBuilderExtensions
             new RalratecProxy.Route(
                 "DELETE",
                 c => "end-users/" + Uri.EscapeDataString(c.Request.RouteValues["ref"]?.ToString() ?? string.Empty) + "/recordings",
-                forward: true));
+                authoring: true));
 
         Route(
             authoring,
             "GET",
             "agents",
             "list agents",
-            new RalratecProxy.Route("GET", _ => "agents", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "agents", authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "POST",
             "agents",
             "create agent",
-            new RalratecProxy.Route("POST", _ => "agents", forward: true) { Body = json });
+            new RalratecProxy.Route("POST", _ => "agents", authoring: true) { Body = json });
 
         Route(
             authoring,
             "POST",
             "agents/generate-rubric",
             "generate rubric",
-            new RalratecProxy.Route("POST", _ => "agents/generate-rubric", forward: true) { Body = json });
+            new RalratecProxy.Route("POST", _ => "agents/generate-rubric", authoring: true) { Body = json });
 
         Route(
             authoring,
             "GET",
             "agents/{id}",
             "get agent",
-            new RalratecProxy.Route("GET", c => "agents/" + Escape(c), forward: true));
+            new RalratecProxy.Route("GET", c => "agents/" + Escape(c), authoring: true));
 
         Route(
             authoring,
             "PATCH",
             "agents/{id}",
             "update agent",
-            new RalratecProxy.Route("PATCH", c => "agents/" + Escape(c), forward: true) { Body = json });
+            new RalratecProxy.Route("PATCH", c => "agents/" + Escape(c), authoring: true) { Body = json });
 
         Route(
             authoring,
             "DELETE",
             "agents/{id}",
             "delete agent",
-            new RalratecProxy.Route("DELETE", c => "agents/" + Escape(c), forward: true));
+            new RalratecProxy.Route("DELETE", c => "agents/" + Escape(c), authoring: true));
 
         Route(
             authoring,
             "POST",
             "agents/{id}/publish",
             "publish agent",
-            new RalratecProxy.Route("POST", c => "agents/" + Escape(c) + "/publish", forward: true) { Body = json });
+            new RalratecProxy.Route("POST", c => "agents/" + Escape(c) + "/publish", authoring: true) { Body = json });
 
         // The only authoring route with InjectEndUser.
         Route(
@@ -422,7 +422,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "agents/{id}/test-session",
             "test session",
-            new RalratecProxy.Route("POST", c => "agents/" + Escape(c) + "/test-session", forward: true)
+            new RalratecProxy.Route("POST", c => "agents/" + Escape(c) + "/test-session", authoring: true)
             {
                 Body = json,
                 InjectEndUser = true,
@@ -433,42 +433,42 @@ public static class RalratecEndpointRouteBuilderExtensions
             "PUT",
             "agents/{id}/knowledge",
             "set agent knowledge",
-            new RalratecProxy.Route("PUT", c => "agents/" + Escape(c) + "/knowledge", forward: true) { Body = json });
+            new RalratecProxy.Route("PUT", c => "agents/" + Escape(c) + "/knowledge", authoring: true) { Body = json });
 
         Route(
             authoring,
             "GET",
             "voices",
             "list voices",
-            new RalratecProxy.Route("GET", _ => "voices", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "voices", authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "GET",
             "pronunciation",
             "list pronunciation",
-            new RalratecProxy.Route("GET", _ => "pronunciation", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "pronunciation", authoring: true) { ForwardQuery = true });
 
         Route(
             authoring,
             "PUT",
             "pronunciation",
             "upsert pronunciation",
-            new RalratecProxy.Route("PUT", _ => "pronunciation", forward: true) { Body = json });
+            new RalratecProxy.Route("PUT", _ => "pronunciation", authoring: true) { Body = json });
 
         Route(
             authoring,
             "DELETE",
             "pronunciation/{id}",
             "delete pronunciation",
-            new RalratecProxy.Route("DELETE", c => "pronunciation/" + Escape(c), forward: true));
+            new RalratecProxy.Route("DELETE", c => "pronunciation/" + Escape(c), authoring: true));
 
         Route(
             authoring,
             "GET",
             "knowledge/documents",
             "list documents",
-            new RalratecProxy.Route("GET", _ => "knowledge/documents", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "knowledge/documents", authoring: true) { ForwardQuery = true });
 
         // Multipart body, unlike the JSON bodies of the other document routes.
         Route(
@@ -476,14 +476,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "knowledge/documents",
             "upload document",
-            new RalratecProxy.Route("POST", _ => "knowledge/documents", forward: true) { Body = RalratecProxy.BodyKind.Multipart });
+            new RalratecProxy.Route("POST", _ => "knowledge/documents", authoring: true) { Body = RalratecProxy.BodyKind.Multipart });
 
         Route(
             authoring,
             "DELETE",
             "knowledge/documents/{id}",
             "delete document",
-            new RalratecProxy.Route("DELETE", c => "knowledge/documents/" + Escape(c), forward: true));
+            new RalratecProxy.Route("DELETE", c => "knowledge/documents/" + Escape(c), authoring: true));
 
         // Single-request upload capped by MaxAvatarUploadBytes; larger files go through the
         // avatars/uploads part routes below.
@@ -492,7 +492,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "avatars",
             "upload avatar",
-            new RalratecProxy.Route("POST", _ => "avatars", forward: true)
+            new RalratecProxy.Route("POST", _ => "avatars", authoring: true)
             {
                 Body = RalratecProxy.BodyKind.Multipart,
                 MaxBytes = o => o.MaxAvatarUploadBytes,
@@ -504,14 +504,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "avatars/uploads",
             "start avatar upload",
-            new RalratecProxy.Route("POST", _ => "avatars/uploads", forward: true) { Body = json });
+            new RalratecProxy.Route("POST", _ => "avatars/uploads", authoring: true) { Body = json });
 
         Route(
             authoring,
             "GET",
             "avatars/uploads/{id}",
             "get avatar upload",
-            new RalratecProxy.Route("GET", c => "avatars/uploads/" + Escape(c), forward: true));
+            new RalratecProxy.Route("GET", c => "avatars/uploads/" + Escape(c), authoring: true));
 
         // The :int constraint keeps non-integer part numbers from matching this route. The value
         // is still escaped, as every route value is.
@@ -523,7 +523,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             new RalratecProxy.Route(
                 "PUT",
                 c => "avatars/uploads/" + Escape(c) + "/parts/" + Uri.EscapeDataString(c.Request.RouteValues["n"]?.ToString() ?? string.Empty),
-                forward: true)
+                authoring: true)
             {
                 // Raw bodies are limited to the listed content types and to MaxAvatarPartBytes per
                 // part.
@@ -537,14 +537,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "POST",
             "avatars/uploads/{id}/complete",
             "complete avatar upload",
-            new RalratecProxy.Route("POST", c => "avatars/uploads/" + Escape(c) + "/complete", forward: true) { Body = json });
+            new RalratecProxy.Route("POST", c => "avatars/uploads/" + Escape(c) + "/complete", authoring: true) { Body = json });
 
         Route(
             authoring,
             "DELETE",
             "avatars/uploads/{id}",
             "cancel avatar upload",
-            new RalratecProxy.Route("DELETE", c => "avatars/uploads/" + Escape(c), forward: true));
+            new RalratecProxy.Route("DELETE", c => "avatars/uploads/" + Escape(c), authoring: true));
 
         // Previews accept only PNG or WebP, capped by MaxAvatarPreviewBytes.
         Route(
@@ -552,7 +552,7 @@ public static class RalratecEndpointRouteBuilderExtensions
             "PUT",
             "avatars/{id}/preview",
             "set avatar preview",
-            new RalratecProxy.Route("PUT", c => "avatars/" + Escape(c) + "/preview", forward: true)
+            new RalratecProxy.Route("PUT", c => "avatars/" + Escape(c) + "/preview", authoring: true)
             {
                 Body = RalratecProxy.BodyKind.Raw,
                 RawContentTypes = new[] { "image/png", "image/webp" },
@@ -564,14 +564,14 @@ public static class RalratecEndpointRouteBuilderExtensions
             "DELETE",
             "avatars/{id}",
             "delete avatar",
-            new RalratecProxy.Route("DELETE", c => "avatars/" + Escape(c), forward: true));
+            new RalratecProxy.Route("DELETE", c => "avatars/" + Escape(c), authoring: true));
 
         Route(
             authoring,
             "GET",
             "usage",
             "usage",
-            new RalratecProxy.Route("GET", _ => "usage", forward: true) { ForwardQuery = true });
+            new RalratecProxy.Route("GET", _ => "usage", authoring: true) { ForwardQuery = true });
 
         // The callback runs after every endpoint is tracked, so conventions it adds to either
         // group reach all of that group's endpoints.

@@ -43,11 +43,11 @@ internal sealed class RalratecProxy
     /// <summary>How one relayed route is forwarded to Ralratec.</summary>
     internal sealed class Route
     {
-        public Route(string method, Func<HttpContext, string> upstreamPath, bool forward)
+        public Route(string method, Func<HttpContext, string> upstreamPath, bool authoring)
         {
             Method = method;
             UpstreamPath = upstreamPath;
-            Authoring = forward;
+            Authoring = authoring;
         }
 
         public string Method { get; }
