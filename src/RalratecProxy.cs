@@ -428,19 +428,19 @@ internal sealed class RalratecProxy
 
                     // Raise the server's own body limit for this request to the route's cap, so a
                     // large upload is not cut off at the server default.
-                    var longMax = route.MaxBytes is { } cap
+                    var maxBytes = route.MaxBytes is { } cap
                         ? cap(_options)
                         : _options.MaxUploadBytes;
                     // The feature is read-only once the body has started to be read. In that case
                     // the server's existing limit stays in force.
                     if (ctx.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } sizeFeature)
                     {
-                        sizeFeature.MaxRequestBodySize = longMax;
+                        sizeFeature.MaxRequestBodySize = maxBytes;
                     }
 
                     // Without a Content-Length, as with a chunked upload, only the raised server
                     // limit above bounds the body.
-                    if (ctx.Request.ContentLength is { } declared && declared > longMax)
+                    if (ctx.Request.ContentLength is { } declared && declared > maxBytes)
                     {
                         // Refused without reading the body, so close the connection: on keep-alive
                         // the abandoned upload would become the next request line.
@@ -708,9 +708,9 @@ internal sealed class RalratecProxy
 
         ctx.Response.StatusCode = status;
 
-        if (response.Headers.RetryAfter is { } retryAfter2)
+        if (response.Headers.RetryAfter is { } upstreamRetryAfter)
         {
-            ctx.Response.Headers["Retry-After"] = retryAfter2.ToString();
+            ctx.Response.Headers["Retry-After"] = upstreamRetryAfter.ToString();
         }
 
         if (response.Content.Headers.ContentType?.ToString() is { } contentType)
