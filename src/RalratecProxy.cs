@@ -86,7 +86,7 @@ internal sealed class RalratecProxy
         public Func<RalratecServerOptions, long?>? MaxBytes { get; init; }
 
         public string DisabledMessage { get; init; } = "This is not available.";
-        public int DisabledStatus { get; init; } = 403;
+        public int DisabledStatus { get; init; } = StatusCodes.Status403Forbidden;
         public string DisabledCode { get; init; } = "FORBIDDEN";
         public string? TooLargeMessage { get; init; }
 
@@ -406,8 +406,7 @@ internal sealed class RalratecProxy
                 {
                     // The request body is streamed upstream unbuffered. Both kinds are matched on
                     // the media type alone, ignoring its parameters.
-                    var contentType = ctx.Request.ContentType;
-                    var mediaType = contentType?.Split(';')[0].Trim();
+                    var mediaType = ctx.Request.ContentType?.Split(';')[0].Trim();
                     bool typeMatches = route.Body == BodyKind.Multipart
                         ? string.Equals(mediaType, "multipart/form-data", StringComparison.OrdinalIgnoreCase)
                         : mediaType is not null && route.RawContentTypes is not null && route.RawContentTypes.Contains(mediaType, StringComparer.OrdinalIgnoreCase);
